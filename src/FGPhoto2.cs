@@ -54,6 +54,14 @@ namespace FGPhoto2
 		private Rectangle[] mosaicData = null;
 		private RandomData[] randomData = null;
 
+		[STAThread]
+		static void Main( string[] args )
+		{
+			FGPhoto2 form = new FGPhoto2( args );
+			if ( !form.bError )
+				Application.Run( form );
+		}
+
 		protected override void Dispose( bool disposing )
 		{
 			if( disposing && components != null )
