@@ -1607,8 +1607,8 @@ namespace FGPhoto2
 						if ( sourceItem < 0 ) return;
                      
 						ImageItem dobj = (ImageItem)Items[sourceItem];
-						DoDragDrop( dobj, DragDropEffects.Move);
 						mouseDownPoint = Point.Empty;
+						DoDragDrop( dobj, DragDropEffects.Move);
 					}
 				}
 			}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -310,6 +311,25 @@ namespace FGPhoto2.Tests
 				left.PerformClick();
 				Assert.Equal(steps - 1, strip.TopIndex);
 				Assert.True(right.Enabled);
+			});
+		}
+
+		[Fact]
+		public void DraggingAThumbnailOntoAnotherSwapsThem()
+		{
+			Ui(() =>
+			{
+				FGPhoto2 form = Open(6);
+				FGPhoto2.ListBoxEx strip = Find<FGPhoto2.ListBoxEx>(form, "listboxPhoto");
+				Point from = strip.PointToScreen(new Point(60, 60)), to = strip.PointToScreen(new Point(420, 60));
+				Process mouse = Process.Start("xdotool", string.Format(
+					"mousemove {0} {1} sleep 0.3 mousedown 1 sleep 0.3 mousemove {2} {1} sleep 0.3 mousemove {3} {1} sleep 0.3 mousemove {4} {1} sleep 0.3 mouseup 1 sleep 0.3",
+					from.X, from.Y, from.X + 20, to.X - 20, to.X));
+				while (!mouse.HasExited)
+					Application.DoEvents();
+				Application.DoEvents();
+				Assert.Equal(new[] { 3, 1, 2, 0, 4, 5 }, Order(form));
+				Assert.Equal(new[] { 3, 1, 2, 0, 4, 5 }, Cells(Collage(form), 2, 3));
 			});
 		}
 
