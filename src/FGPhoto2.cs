@@ -585,6 +585,8 @@ namespace FGPhoto2
 
 		private void Redraw()
 		{
+			// The old collage is disposed only once the new one is built.
+			Bitmap oldBmp = collagebmp;
 			switch ( comboBoxKind.SelectedIndex )
 			{
 				case 0:			// タイル
@@ -597,6 +599,8 @@ namespace FGPhoto2
 					collagebmp = (Bitmap)SetRandom();
 					break;
 			}
+			if ( oldBmp != null )
+				oldBmp.Dispose();
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -648,12 +652,13 @@ namespace FGPhoto2
 				for ( int ww = 0 ; ww < iYoko ; ww++ )
 				{
 					ImageItem imgWK = (ImageItem)listBoxPhoto.Items[index];
-					FileStream fs = new FileStream(imgWK.Text, FileMode.Open);
+					FileStream fs = new FileStream(imgWK.Text, FileMode.Open, FileAccess.Read);
 					Image imgBackup = Image.FromStream(fs);
 
 					using (Graphics g = Graphics.FromImage(bmp))
 					{
-						g.DrawImage(CreateZoom(imgBackup, iW, iH), iW * ww, iH * hh );
+						using (Image imgZoom = CreateZoom(imgBackup, iW, iH))
+							g.DrawImage(imgZoom, iW * ww, iH * hh );
 					}
 					imgBackup.Dispose();
 					fs.Close();
@@ -701,12 +706,12 @@ namespace FGPhoto2
 			for ( int i = 0 ; i < itemCount ; i++ )
 			{
 				ImageItem imgWK = (ImageItem)listBoxPhoto.Items[i];
-				FileStream fs = new FileStream(imgWK.Text, FileMode.Open);
+				FileStream fs = new FileStream(imgWK.Text, FileMode.Open, FileAccess.Read);
 				Image imgBackup = Image.FromStream(fs);
 				using (Graphics g = Graphics.FromImage(bmp))
 				{
-					g.DrawImage(CreateZoom(imgBackup, mosaicData[i].Width, mosaicData[i].Height),
-						mosaicData[i].X, mosaicData[i].Y);
+					using (Image imgZoom = CreateZoom(imgBackup, mosaicData[i].Width, mosaicData[i].Height))
+						g.DrawImage(imgZoom, mosaicData[i].X, mosaicData[i].Y);
 				}
 				imgBackup.Dispose();
 				fs.Close();
@@ -898,7 +903,7 @@ namespace FGPhoto2
 			for ( int index = 0 ; index < itemCount ; index++ )
 			{
 				ImageItem imgWK = (ImageItem)listBoxPhoto.Items[index];
-				FileStream fs = new FileStream(imgWK.Text, FileMode.Open);
+				FileStream fs = new FileStream(imgWK.Text, FileMode.Open, FileAccess.Read);
 				Image imgSrc = Image.FromStream(fs);
 
 				int mw;
@@ -950,12 +955,15 @@ namespace FGPhoto2
                         gImg.ResetTransform();
                         gImg.TranslateTransform(iw / 2, ih / 2);							// 画像の中央を座標の中心に持っていく
 						gImg.RotateTransform(randomData[index].Degree);						// 画像を回転
-						gImg.DrawImage(CreateThumbnail(imgSrc, mw, mh), -mw / 2, -mh / 2);	// 描画されるとき、画像の中央が座標の中心になる
+						using (Image imgThumb = CreateThumbnail(imgSrc, mw, mh))
+							gImg.DrawImage(imgThumb, -mw / 2, -mh / 2);	// 描画されるとき、画像の中央が座標の中心になる
 					}
 
 					Point p;
-					tmpBmp = AppendDropShadow(tmpBmp, shadowWidth,
+					Bitmap rotBmp = tmpBmp;
+					tmpBmp = AppendDropShadow(rotBmp, shadowWidth,
 						new Point(shadowWidth * 2 / 3, shadowWidth * 2 / 3),Color.Black, out p);
+					rotBmp.Dispose();
 
 					using (Graphics g = Graphics.FromImage(bmp))
 					{
@@ -974,7 +982,8 @@ namespace FGPhoto2
 						g.ResetTransform();											// Define the follow processing from the coordinates of the original.
 						g.TranslateTransform(randomData[index].X, randomData[index].Y);	// Move the coordinates of the drawing
 						g.RotateTransform(randomData[index].Degree);						// Rotated coordinates
-						g.DrawImage(CreateThumbnail(imgSrc, mw,mh), -mw/2, -mh/2); // Drawing
+						using (Image imgThumb = CreateThumbnail(imgSrc, mw,mh))
+							g.DrawImage(imgThumb, -mw/2, -mh/2); // Drawing
 					}
 				}
 				imgSrc.Dispose();
@@ -1034,6 +1043,7 @@ namespace FGPhoto2
                 this.comboBoxColor.Name = "comboBoxColor";
                 this.comboBoxColor.Size = new Size(149, 20);
             }
+            graphics.Dispose();
 
             this.comboBoxColor.TabIndex = 4;
             this.comboBoxColor.SelectedIndexChanged += new System.EventHandler(this.comboBoxColor_SelectedIndexChanged);
@@ -1055,7 +1065,7 @@ namespace FGPhoto2
 				// Any file that fails to open or decode stops loading and sets bError.
 				try
 				{
-					fs = new FileStream(lines[i], FileMode.Open);
+					fs = new FileStream(lines[i], FileMode.Open, FileAccess.Read);
 					imgBackup = Image.FromStream(fs);
 					Image imgWK = CreateThumbnail(imgBackup, 
 						listBoxPhoto.ImageSize.Width, listBoxPhoto.ImageSize.Height);
@@ -1214,7 +1224,9 @@ namespace FGPhoto2
 		{
 			// The tile controls are only visible in tile mode, so the tile layout is rebuilt
 			// directly.
+			Bitmap oldBmp = collagebmp;
 			collagebmp = (Bitmap)SetTile();
+			oldBmp.Dispose();
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1223,7 +1235,9 @@ namespace FGPhoto2
 		//************************************************************
 		private void numericUpDownYoko_ValueChanged(object sender, System.EventArgs e)
 		{
+			Bitmap oldBmp = collagebmp;
 			collagebmp = (Bitmap)SetTile();
+			oldBmp.Dispose();
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1232,7 +1246,9 @@ namespace FGPhoto2
 		//************************************************************
 		private void checkBoxSame_CheckStateChanged(object sender, System.EventArgs e)
 		{
+			Bitmap oldBmp = collagebmp;
 			collagebmp = (Bitmap)SetTile();
+			oldBmp.Dispose();
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1321,7 +1337,9 @@ namespace FGPhoto2
 		{
 			// The shadow controls are only visible in random mode, so randomData already exists
 			// here.
+			Bitmap oldBmp = collagebmp;
 			collagebmp = (Bitmap)SetRandom();
+			oldBmp.Dispose();
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1332,7 +1350,9 @@ namespace FGPhoto2
 		{
 			if ( checkBoxShadow.Checked )
 			{
+				Bitmap oldBmp = collagebmp;
 				collagebmp = (Bitmap)SetRandom();
+				oldBmp.Dispose();
 				pictureBoxCanvas.Invalidate();
 			}
 		}
@@ -1609,6 +1629,9 @@ namespace FGPhoto2
 						ImageItem dobj = (ImageItem)Items[sourceItem];
 						mouseDownPoint = Point.Empty;
 						DoDragDrop( dobj, DragDropEffects.Move);
+						// A drag that is cancelled or dropped elsewhere ends here too.
+						sourceItem = -1;
+						this.Invalidate();
 					}
 				}
 			}
@@ -1619,7 +1642,7 @@ namespace FGPhoto2
 			private void ListBoxEx_QueryContinueDrag(object sender, QueryContinueDragEventArgs e)
 			{
 				// Cancel if the Esc key
-				if ((e.KeyState & 2) == 2)
+				if ( e.EscapePressed )
 				{
 					e.Action = DragAction.Cancel;
 				}
@@ -1740,7 +1763,9 @@ namespace FGPhoto2
 				{
 					Rectangle recR = e.Bounds;
 					recR.Inflate(-1, -1);
-					e.Graphics.DrawRectangle(new Pen(Color.Red, 2), recR);
+					Pen p = new Pen(Color.Red, 2);
+					e.Graphics.DrawRectangle(p, recR);
+					p.Dispose();
 				}
 			}
 		}
@@ -1825,6 +1850,8 @@ namespace FGPhoto2
 			    bshColor = new SolidBrush(e.ForeColor);
                 float s = (e.Bounds.Height - e.Graphics.MeasureString(li.Text, fontItem).Height) / 2.0f;
                 e.Graphics.DrawString(li.Text, fontItem, bshColor, e.Bounds.X + 60, (e.Bounds.Y + s));
+                fontItem.Dispose();
+                bshColor.Dispose();
             }
 		}
 	}

@@ -150,7 +150,16 @@ namespace FGPhoto2.Tests
 		{
 			Ui(() =>
 			{
-				FGPhoto2 form = Open(7);
+				string[] args = Args(7);
+				FGPhoto2 form;
+				// A read-only photo still loads. Root may write to any file, so another reader that
+				// shares it only for reading bars the writing too.
+				string photo = Path.Combine(dir, "0.png");
+				File.SetAttributes(photo, FileAttributes.ReadOnly);
+				using (new FileStream(photo, FileMode.Open, FileAccess.Read, FileShare.Read))
+					form = new FGPhoto2(args);
+				form.Show();
+				Application.DoEvents();
 				FGPhoto2.ListBoxEx strip = Find<FGPhoto2.ListBoxEx>(form, "listboxPhoto");
 				Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6 }, Order(form));
 				for (int i = 0; i < 7; i++)
