@@ -1628,10 +1628,13 @@ namespace FGPhoto2
                      
 						ImageItem dobj = (ImageItem)Items[sourceItem];
 						mouseDownPoint = Point.Empty;
-						DoDragDrop( dobj, DragDropEffects.Move);
-						// A drag that is cancelled or dropped elsewhere ends here too.
-						sourceItem = -1;
-						this.Invalidate();
+						// A drop on the list ends the drag in DragDrop. A drag that is cancelled or
+						// dropped elsewhere ends here.
+						if ( DoDragDrop( dobj, DragDropEffects.Move) == DragDropEffects.None )
+						{
+							sourceItem = -1;
+							this.Invalidate();
+						}
 					}
 				}
 			}
