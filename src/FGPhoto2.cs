@@ -585,23 +585,28 @@ namespace FGPhoto2
 
 		private void Redraw()
 		{
-			// The old collage is disposed only once the new one is built.
-			Bitmap oldBmp = collagebmp;
 			switch ( comboBoxKind.SelectedIndex )
 			{
 				case 0:			// タイル
-					collagebmp = (Bitmap)SetTile();
+					ReplaceCollage(SetTile());
 					break;
 				case 1:			// モザイク
-					collagebmp = (Bitmap)SetMosaic();
+					ReplaceCollage(SetMosaic());
 					break;
 				case 2:			// ランダム
-					collagebmp = (Bitmap)SetRandom();
+					ReplaceCollage(SetRandom());
 					break;
 			}
+			pictureBoxCanvas.Invalidate();
+		}
+
+		// The old collage is disposed only once the new one is built.
+		private void ReplaceCollage( Image img )
+		{
+			Bitmap oldBmp = collagebmp;
+			collagebmp = (Bitmap)img;
 			if ( oldBmp != null )
 				oldBmp.Dispose();
-			pictureBoxCanvas.Invalidate();
 		}
 
 		/// <summary>
@@ -1224,9 +1229,7 @@ namespace FGPhoto2
 		{
 			// The tile controls are only visible in tile mode, so the tile layout is rebuilt
 			// directly.
-			Bitmap oldBmp = collagebmp;
-			collagebmp = (Bitmap)SetTile();
-			oldBmp.Dispose();
+			ReplaceCollage(SetTile());
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1235,9 +1238,7 @@ namespace FGPhoto2
 		//************************************************************
 		private void numericUpDownYoko_ValueChanged(object sender, System.EventArgs e)
 		{
-			Bitmap oldBmp = collagebmp;
-			collagebmp = (Bitmap)SetTile();
-			oldBmp.Dispose();
+			ReplaceCollage(SetTile());
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1246,9 +1247,7 @@ namespace FGPhoto2
 		//************************************************************
 		private void checkBoxSame_CheckStateChanged(object sender, System.EventArgs e)
 		{
-			Bitmap oldBmp = collagebmp;
-			collagebmp = (Bitmap)SetTile();
-			oldBmp.Dispose();
+			ReplaceCollage(SetTile());
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1337,9 +1336,7 @@ namespace FGPhoto2
 		{
 			// The shadow controls are only visible in random mode, so randomData already exists
 			// here.
-			Bitmap oldBmp = collagebmp;
-			collagebmp = (Bitmap)SetRandom();
-			oldBmp.Dispose();
+			ReplaceCollage(SetRandom());
 			pictureBoxCanvas.Invalidate();
 		}
 
@@ -1350,9 +1347,7 @@ namespace FGPhoto2
 		{
 			if ( checkBoxShadow.Checked )
 			{
-				Bitmap oldBmp = collagebmp;
-				collagebmp = (Bitmap)SetRandom();
-				oldBmp.Dispose();
+				ReplaceCollage(SetRandom());
 				pictureBoxCanvas.Invalidate();
 			}
 		}
