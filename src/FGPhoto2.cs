@@ -621,9 +621,9 @@ namespace FGPhoto2
 			{
 				n--;
 				int k = rng.Next(n + 1);
-				object template = listBoxPhoto.Items[k];
+				object temp = listBoxPhoto.Items[k];
 				listBoxPhoto.Items[k] = listBoxPhoto.Items[n];
-				listBoxPhoto.Items[n] = template;
+				listBoxPhoto.Items[n] = temp;
 			}
 			listBoxPhoto.SelectedIndex = -1;
 			listBoxPhoto.TopIndex = 0;
@@ -658,14 +658,14 @@ namespace FGPhoto2
 				{
 					ImageItem imgWK = (ImageItem)listBoxPhoto.Items[index];
 					FileStream fs = new FileStream(imgWK.Text, FileMode.Open, FileAccess.Read);
-					Image imgBackup = Image.FromStream(fs);
+					Image imgSrc = Image.FromStream(fs);
 
 					using (Graphics g = Graphics.FromImage(bmp))
 					{
-						using (Image imgZoom = CreateZoom(imgBackup, iW, iH))
+						using (Image imgZoom = CreateZoom(imgSrc, iW, iH))
 							g.DrawImage(imgZoom, iW * ww, iH * hh );
 					}
-					imgBackup.Dispose();
+					imgSrc.Dispose();
 					fs.Close();
 					index++;
 					// itemCount can be less than the grid size. The photos either repeat from the
@@ -712,13 +712,13 @@ namespace FGPhoto2
 			{
 				ImageItem imgWK = (ImageItem)listBoxPhoto.Items[i];
 				FileStream fs = new FileStream(imgWK.Text, FileMode.Open, FileAccess.Read);
-				Image imgBackup = Image.FromStream(fs);
+				Image imgSrc = Image.FromStream(fs);
 				using (Graphics g = Graphics.FromImage(bmp))
 				{
-					using (Image imgZoom = CreateZoom(imgBackup, mosaicData[i].Width, mosaicData[i].Height))
+					using (Image imgZoom = CreateZoom(imgSrc, mosaicData[i].Width, mosaicData[i].Height))
 						g.DrawImage(imgZoom, mosaicData[i].X, mosaicData[i].Y);
 				}
-				imgBackup.Dispose();
+				imgSrc.Dispose();
 				fs.Close();
 			}
 			return bmp;
@@ -913,24 +913,24 @@ namespace FGPhoto2
 
 				int mw;
 				int mh;
-				bool bFlag = false;
+				bool bSwap = false;
 				// The thumbnail box is swapped so its orientation matches the photo. In a 540x960
 				// view, tw = 180 and th = 320, so a landscape photo gets a 320x180 box.
 				if ( imgSrc.Width > imgSrc.Height )
 				{
 					if ( tw < th )
 					{
-						bFlag = true;
+						bSwap = true;
 					}
 				}
 				else
 				{
 					if ( tw > th )
 					{
-						bFlag = true;
+						bSwap = true;
 					}
 				}
-				if ( bFlag )
+				if ( bSwap )
 				{
 					mw = th;
 					mh = tw;
@@ -944,12 +944,12 @@ namespace FGPhoto2
 				if ( checkBoxShadow.Checked )
 				{
 					int shadowWidth = trackBarShadow.Value;
-					double tangent = Math.Abs(randomData[index].Degree) * Math.PI / 180;
+					double radian = Math.Abs(randomData[index].Degree) * Math.PI / 180;
 					// This is the bounding box of an mw by mh rectangle rotated by the angle. Abs
 					// is used because sin of a negative angle is negative. For 320x180 at 30
 					// degrees, iw = 277 + 90 = 367 and ih = 160 + 155 = 315 after truncation.
-					int iw = (int)(mw * (float)Math.Cos(tangent) + mh * (float)Math.Sin(tangent));
-					int ih = (int)(mw * (float)Math.Sin(tangent) + mh * (float)Math.Cos(tangent));
+					int iw = (int)(mw * (float)Math.Cos(radian) + mh * (float)Math.Sin(radian));
+					int ih = (int)(mw * (float)Math.Sin(radian) + mh * (float)Math.Cos(radian));
 					// The extra 2*shadowWidth+1 pixels keep the rotated corners from being
 					// clipped.
 					iw += shadowWidth * 2 + 1;
@@ -1066,13 +1066,13 @@ namespace FGPhoto2
 			for ( int i = 0 ; i < lines.Length ; i++ )
 			{
 				FileStream fs = null;
-                Image imgBackup = null;
+                Image imgSrc = null;
 				// Any file that fails to open or decode stops loading and sets bError.
 				try
 				{
 					fs = new FileStream(lines[i], FileMode.Open, FileAccess.Read);
-					imgBackup = Image.FromStream(fs);
-					Image imgWK = CreateThumbnail(imgBackup, 
+					imgSrc = Image.FromStream(fs);
+					Image imgWK = CreateThumbnail(imgSrc, 
 						listBoxPhoto.ImageSize.Width, listBoxPhoto.ImageSize.Height);
 					ImageItem item = new ImageItem(lines[i], imgWK);
 					listBoxPhoto.Items.Add(item);
@@ -1086,8 +1086,8 @@ namespace FGPhoto2
 				{
 					// The image is disposed before its stream is closed. GDI+ needs the stream to
 					// stay open for as long as the Image built from it exists.
-					if ( imgBackup != null )
-						imgBackup.Dispose();
+					if ( imgSrc != null )
+						imgSrc.Dispose();
 					if ( fs != null )
 						fs.Close();
 				}
@@ -1485,7 +1485,7 @@ namespace FGPhoto2
 				Count = count;
 				if ( count > 1 )
 				{
-					int localcount;
+					int leftCount;
 					// With more than three photos, the left part gets 1..count-2 photos, but never
 					// exactly count/2, so splits are uneven. For count 6 the left count is 1, 2 or
 					// 4. For count 4 it is always 1. Every branch ends in leaves of Count 1, and
@@ -1494,17 +1494,17 @@ namespace FGPhoto2
 					{
 						do
 						{
-							localcount = rng.Next(1, count - 1);
-						} while ( localcount == count / 2 );
+							leftCount = rng.Next(1, count - 1);
+						} while ( leftCount == count / 2 );
 					}
 					else
 					{
-						localcount = 1;
+						leftCount = 1;
 					}
 
-					int revCount = count - localcount;
-					Left = new BTreeNode(localcount, rng);
-					Right= new BTreeNode(revCount, rng);
+					int rightCount = count - leftCount;
+					Left = new BTreeNode(leftCount, rng);
+					Right= new BTreeNode(rightCount, rng);
 				}
 			}
 		}    
@@ -1673,8 +1673,8 @@ namespace FGPhoto2
 							}
 						}
 						// This assumes the list is placed directly on the FGPhoto2 form.
-						FGPhoto2 faiface = (FGPhoto2)this.Parent;
-						faiface.NormalizeListBox();
+						FGPhoto2 parentForm = (FGPhoto2)this.Parent;
+						parentForm.NormalizeListBox();
 					}
 					else
 					{
@@ -1709,8 +1709,8 @@ namespace FGPhoto2
 					DragItem = -1;
 					this.Invalidate();
 					this.SelectedIndex = rowIndex;
-					FGPhoto2 faiface = (FGPhoto2)this.Parent;
-					faiface.Redraw();
+					FGPhoto2 parentForm = (FGPhoto2)this.Parent;
+					parentForm.Redraw();
 				}
 			}
 
