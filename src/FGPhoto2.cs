@@ -693,7 +693,6 @@ namespace FGPhoto2
 		private void MakeMosaicData()
 		{
 			Size viewSize = GetViewSize();
-			Bitmap bmp = new Bitmap(viewSize.Width, viewSize.Height);	// Create New Bitmap.
 
 			Random rng = new Random();
 			BTreeNode root = new BTreeNode(itemCount, rng);
@@ -732,8 +731,8 @@ namespace FGPhoto2
 		{
             Size viewSize = GetViewSize();
 
-			int tw = (int)(viewSize.Width / 3);
-			int th = (int)(viewSize.Height / 3);
+			int tw = viewSize.Width / 3;
+			int th = viewSize.Height / 3;
 			int diag1 = (int)Math.Sqrt(tw * tw + th * th);
 			int diag2 =  diag1 / 2;
 
@@ -749,7 +748,7 @@ namespace FGPhoto2
                 int x = rng.Next(diag2 / 10, (viewSize.Width - diag2) / 10) * 10;
                 int y = rng.Next(diag2 / 10, (viewSize.Height - diag2) / 10) * 10;
 				// The angle ranges from -45 to 44 degrees.
-				float deg = (float)(rng.Next(0,90)-45);
+				float deg = rng.Next(0,90)-45;
 				randomData[i] = new RandomData( x, y, deg );
 			}
 		}
@@ -835,7 +834,7 @@ namespace FGPhoto2
             for (int yy = 0; yy < sbHeight; ++yy)
             {
                 byte* pDistrBmpCur = pDistrBmpPtr;
-                byte* pSrcBmpRow = pSrcBmpPtr; ;
+                byte* pSrcBmpRow = pSrcBmpPtr;
 
                 for (int xx = 0; xx < sbWidth; ++xx)
                 {
@@ -854,7 +853,7 @@ namespace FGPhoto2
                             for (int bx = xx - blur - blur; bx <= xx; ++bx)
                             {
                                 if ((bx >= 0) && (bx < srcWidth))
-                                    a += (int)(*(pSrcBmpRow2 + 3));
+                                    a += *(pSrcBmpRow2 + 3);
                                 // The pointer advances even for skipped columns so that it stays
                                 // aligned with bx.
                                 pSrcBmpRow2 = pSrcBmpRow2 + 4;
@@ -902,8 +901,8 @@ namespace FGPhoto2
 
 			Bitmap bmp = new Bitmap(viewSize.Width,viewSize.Height);   // Create New Bitmap.
 
-			int tw = (int)(viewSize.Width / 3);
-            int th = (int)(viewSize.Height / 3);
+			int tw = viewSize.Width / 3;
+            int th = viewSize.Height / 3;
 
 			for ( int index = 0 ; index < itemCount ; index++ )
 			{
@@ -1286,7 +1285,6 @@ namespace FGPhoto2
 				// NormalizeListBox updates itemCount, and that must happen before the layout data
 				// is rebuilt for the new count.
 				listBoxPhoto.Items.RemoveAt(index);
-				int top = listBoxPhoto.TopIndex;
 				NormalizeListBox();
 				switch ( comboBoxKind.SelectedIndex )
 				{
@@ -1543,7 +1541,7 @@ namespace FGPhoto2
 				MultiColumn = true;
 				ColumnWidth = 120;
 				ItemHeight  = 120;
-                this.Anchor = (AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right);
+                this.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 				this.AllowDrop = true;
 				this.MouseDown += new MouseEventHandler(ListBoxEx_MouseDown);
 				this.MouseUp   += new MouseEventHandler(ListBoxEx_MouseUp);
